@@ -126,7 +126,8 @@ namespace AxisVideoDewarper.Client
 			_objRef3 = null;
 			EnvironmentManager.Instance.UnRegisterReceiver(_objRef4);
 			_objRef4 = null;
-
+			EnvironmentManager.Instance.UnRegisterReceiver(_objRef5);
+			_objRef5 = null;
 
 		}
 
@@ -1310,9 +1311,9 @@ namespace AxisVideoDewarper.Client
 
 						if (liveSourceBitmapContent != null)
 						{
-							// Frames are rendered while live is running. Once live is stopped,
-							// they are still rendered as long as the output size is nonzero.
-							if (!_stopLive || (_newWidth != 0 && _newHeight != 0))
+							// Frames are rendered only while live is running and the output size
+							// is nonzero.
+							if (!_stopLive && _newWidth != 0 && _newHeight != 0)
 							{
 								// myLock keeps the live callback and the playback render path from
 								// driving the renderer at the same moment.
