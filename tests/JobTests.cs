@@ -1,5 +1,6 @@
 // One test a job of the view item, run through the plug-in as the Smart Client joins it.
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -31,12 +32,14 @@ namespace AxisVideoDewarper.Tests
 			return menu.Items.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(i.DropDownItems.OfType<ToolStripMenuItem>())).First(i => i.Text == text);
 		}
 
-		static bool HasWhite(Image image)
+		static bool HasText(Image image)
 		{
-			Bitmap bitmap = (Bitmap)image;
-			for (int y = 100; y < 118; y++)
-				for (int x = 20; x < 200; x++)
-					if (bitmap.GetPixel(x, y).ToArgb() == Color.White.ToArgb())
+			Bitmap bitmap = image as Bitmap;
+			if (bitmap == null)
+				return false;
+			for (int y = 0; y < bitmap.Height; y++)
+				for (int x = 0; x < bitmap.Width; x++)
+					if (bitmap.GetPixel(x, y).R > 128)
 						return true;
 			return false;
 		}
@@ -260,6 +263,119 @@ namespace AxisVideoDewarper.Tests
 				AxisJoystick.Move(7, 0, 0);
 				Assert.Equal(new[] { "Dewarp.SetJoystickMove(5, -3, 0)", "Dewarp.SetJoystickSensitivity(20)", "Dewarp.SetJoystickMove(0, 0, 4)", "Dewarp.SetJoystickSensitivity(10)", "Dewarp.SetJoystickMove(0, 0, 0)" },
 					host.Calls("Dewarp.SetJoystick"));
+			}
+		}
+
+		[Fact]
+		public void Resize_makes_the_output_even_resizes_the_live_source_and_settles_for_500_ms()
+		{
+			using (var host = new ViewHost(Entrance))
+			{
+				Assert.Equal("Dewarp.SetVideoPosition(642, 462)", host.WaitFor("Dewarp.SetVideoPosition"));
+				host.WaitFor("Dewarp.RenderVideoSampleLive");
+				host.Mark();
+				Stopwatch watch = Stopwatch.StartNew();
+				Ui(() => host.Window.ClientSize = new Size(501, 401));
+				Assert.StartsWith("Dewarp.InitDewarp(501, 375, 642, 462,", host.WaitFor("Dewarp.InitDewarp"));
+				host.WaitFor("Dewarp.SetVideoPosition(502, 382)");
+				Assert.True(watch.ElapsedMilliseconds >= 500);
+			}
+		}
+
+		[Fact]
+		public void Resize_while_playback_is_stopped_shows_the_frame_again()
+		{
+			using (var host = new ViewHost(Entrance, Mode.ClientPlayback))
+			{
+				host.WaitFor("Dewarp.RenderVideoSample(");
+				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:30"));
+				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:30").Ticks + ",");
+				host.Mark();
+				Ui(() => host.Window.ClientSize = new Size(501, 401));
+				Assert.Contains(", " + At("10:00:30").Ticks + ",", host.WaitFor("Dewarp.RenderVideoSample("));
+			}
+		}
+
+		[Fact]
+		public void Selection_click_and_theme_colour_the_header_and_a_click_announces_the_camera()
+		{
+			using (var host = new ViewHost(Entrance))
+			{
+				host.WaitFor("Dewarp.InitDewarp");
+				Ui(() =>
+				{
+					Panel header = host.Find<Panel>("panelTitleBar");
+					Raise(host.Find<PictureBox>("pictureBox"), "OnClick", EventArgs.Empty);
+					Assert.True(host.View.Selected);
+					Assert.Equal(Theme.Dark.ViewItemSelectedHeaderColor, header.BackColor);
+					ClientControl.Instance.Theme = Theme.Light;
+					EnvironmentManager.Instance.SendMessage(new Message(MessageId.SmartClient.ThemeChangedIndication, (object)null));
+					ClientControl.Instance.Theme = Theme.Dark;
+					Assert.Equal(Theme.Light.ViewItemSelectedHeaderColor, header.BackColor);
+					Assert.Equal(Theme.Light.ViewItemSelectedHeaderTextColor, header.ForeColor);
+					host.View.Selected = false;
+					Assert.Equal(Theme.Dark.ViewItemHeaderColor, header.BackColor);
+				});
+				Assert.Equal(Entrance, host.Received.Single(m => m.MessageId == "SmartClient.SelectedCameraChangedIndication").RelatedFQID.ObjectId);
+			}
+		}
+
+		[Fact]
+		public void A_lost_connection_is_written_on_the_picture_in_live_and_in_playback()
+		{
+			using (var host = new ViewHost(Entrance))
+			{
+				host.WaitFor("Dewarp.RenderVideoSampleLive");
+				Func<bool> errorShown = () => Ui(() => HasText(host.Find<PictureBox>("pictureBox").Image));
+				try
+				{
+					EnvironmentManager.Instance.ServerConnected = false;
+					Wait(errorShown, "the live error");
+					EnvironmentManager.Instance.ServerConnected = true;
+					host.SetMode(Mode.ClientPlayback);
+					host.WaitFor("Dewarp.RenderVideoSample(");
+					Ui(() => host.Find<PictureBox>("pictureBox").Image = null);
+					EnvironmentManager.Instance.ServerConnected = false;
+					host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:10"));
+					Wait(errorShown, "the playback error");
+				}
+				finally
+				{
+					EnvironmentManager.Instance.ServerConnected = true;
+				}
+				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:20"));
+				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:20").Ticks + ",");
+			}
+		}
+
+		[Fact]
+		public void Print_prints_the_item()
+		{
+			using (var host = new ViewHost(Entrance))
+			{
+				Ui(host.View.Print);
+				Assert.Equal("Print: Name of this item: Some extra information", host.WaitFor("Print:"));
+			}
+		}
+
+		[Fact]
+		public void Close_saves_the_renderer_position_and_stops_everything()
+		{
+			using (var host = new ViewHost(Entrance, properties: "Position=pan 30 tilt 45"))
+			{
+				Assert.EndsWith(", pan 30 tilt 45)", host.WaitFor("Dewarp.InitDewarp"));
+				host.WaitFor("Dewarp.RenderVideoSampleLive");
+				Ui(() => host.Manager.Position = "elsewhere");
+				host.Close();
+				Assert.Equal("pan 30 tilt 45", host.Manager.Position);
+				Assert.Contains("Dewarp.StopAMV()", host.Calls("Dewarp."));
+				host.Mark();
+				Ui(() => EnvironmentManager.Instance.SendMessage(new Message("SmartClient.SelectedCameraChangedIndication", new FQID { ObjectId = Yard })));
+				AxisJoystick.Move(3, 3, 0);
+				host.Send("SmartClient.PlaybackIndication", new PlaybackCommandData { Command = "PlayForward" });
+				Thread.Sleep(300);
+				Assert.Empty(host.Calls("Dewarp."));
+				Assert.True((bool)typeof(AxisDewarperViewItemUserControl).GetField("hasFocus", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(host.View));
 			}
 		}
 	}

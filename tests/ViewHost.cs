@@ -50,6 +50,7 @@ namespace AxisVideoDewarper.Tests
 		public Form Window;
 		readonly List<object> _receivers = new List<object>();
 		int _mark;
+		bool _closed;
 
 		static ViewHost()
 		{
@@ -134,10 +135,10 @@ namespace AxisVideoDewarper.Tests
 				return Trace.Lines.Skip(_mark).Where(l => l.StartsWith(prefix)).ToList();
 		}
 
-		public string WaitFor(string prefix)
+		public string WaitFor(string prefix, string part = "")
 		{
-			Wait(() => Calls(prefix).Any(), prefix);
-			return Calls(prefix)[0];
+			Wait(() => Calls(prefix).Any(l => l.Contains(part)), prefix + " with " + part);
+			return Calls(prefix).First(l => l.Contains(part));
 		}
 
 		public T Find<T>(string name) where T : Control
@@ -180,13 +181,18 @@ namespace AxisVideoDewarper.Tests
 				Send("SmartClient.PlaybackCurrentTimeIndication", time);
 		}
 
+		// The host closes the view item, then its window.
+		public void Close()
+		{
+			Ui(View.Close);
+			_closed = true;
+		}
+
 		public void Dispose()
 		{
-			Ui(() =>
-			{
-				View.Close();
-				Window.Close();
-			});
+			if (!_closed)
+				Close();
+			Ui(Window.Close);
 			_receivers.ForEach(EnvironmentManager.Instance.UnRegisterReceiver);
 			File.Delete(ViewFile);
 		}
