@@ -56,7 +56,7 @@ static class Program
 	static void ReadCommands()
 	{
 		string line;
-		while ((line = Console.ReadLine()) != null)
+		while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 			try
 			{
 				Window.Invoke(new Action(() => Run(line.Trim().Split(' '))));
@@ -65,7 +65,7 @@ static class Program
 			{
 				Console.WriteLine(Commands);
 			}
-		Window.BeginInvoke(new Action(Window.Close));
+		Window.Invoke(new Action(Window.Close));
 	}
 
 	static void Run(string[] c)
@@ -112,9 +112,6 @@ static class Program
 				return;
 			case "server":
 				EnvironmentManager.Instance.ServerConnected = arg == "up";
-				return;
-			case "quit":
-				Window.Close();
 				return;
 		}
 		Console.WriteLine(Commands);
