@@ -118,7 +118,7 @@ namespace AxisVideoDewarper.Tests
 			{
 				host.WaitFor("Dewarp.RenderVideoSample(");
 				host.Mark();
-				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:30.05"));
+				host.SetTime(At("10:00:30.05"));
 				Assert.Contains(", " + At("10:00:30.04").Ticks + ",", host.WaitFor("Dewarp.RenderVideoSample("));
 				host.Mark();
 				host.Playback("PlayForward", At("10:00:31"));
@@ -151,11 +151,11 @@ namespace AxisVideoDewarper.Tests
 				host.WaitFor("Dewarp.RenderVideoSampleLive");
 				host.SetMode(Mode.ClientPlayback);
 				host.Mark();
-				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:10"));
+				host.SetTime(At("10:00:10"));
 				host.WaitFor("Dewarp.RenderVideoSample(");
 				host.Mark();
 				host.SetMode(Mode.ClientSetup);
-				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:20"));
+				host.SetTime(At("10:00:20"));
 				Thread.Sleep(600);
 				Assert.Contains("Dewarp.StopAMV()", host.Calls("Dewarp."));
 				Assert.Empty(host.Calls("Dewarp.RenderVideoSample"));
@@ -258,7 +258,7 @@ namespace AxisVideoDewarper.Tests
 				VideoDewarpDefinition.GlobalJoystickSensitivity = 20;
 				AxisJoystick.Move(0, 0, 4);
 				VideoDewarpDefinition.GlobalJoystickSensitivity = 10;
-				Ui(() => EnvironmentManager.Instance.SendMessage(new Message("SmartClient.SelectedCameraChangedIndication", new FQID { ObjectId = Yard })));
+				AnnounceCamera(Yard);
 				AxisJoystick.Move(7, 0, 0);
 				AxisJoystick.Move(7, 0, 0);
 				Assert.Equal(new[] { "Dewarp.SetJoystickMove(5, -3, 0)", "Dewarp.SetJoystickSensitivity(20)", "Dewarp.SetJoystickMove(0, 0, 4)", "Dewarp.SetJoystickSensitivity(10)", "Dewarp.SetJoystickMove(0, 0, 0)" },
@@ -288,7 +288,7 @@ namespace AxisVideoDewarper.Tests
 			using (var host = new ViewHost(Entrance, Mode.ClientPlayback))
 			{
 				host.WaitFor("Dewarp.RenderVideoSample(");
-				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:30"));
+				host.SetTime(At("10:00:30"));
 				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:30").Ticks + ",");
 				host.Mark();
 				Ui(() => host.Window.ClientSize = new Size(501, 401));
@@ -336,14 +336,14 @@ namespace AxisVideoDewarper.Tests
 					host.WaitFor("Dewarp.RenderVideoSample(");
 					Ui(() => host.Find<PictureBox>("pictureBox").Image = null);
 					EnvironmentManager.Instance.ServerConnected = false;
-					host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:10"));
+					host.SetTime(At("10:00:10"));
 					Wait(errorShown, "the playback error");
 				}
 				finally
 				{
 					EnvironmentManager.Instance.ServerConnected = true;
 				}
-				host.Send("SmartClient.PlaybackCurrentTimeIndication", At("10:00:20"));
+				host.SetTime(At("10:00:20"));
 				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:20").Ticks + ",");
 			}
 		}
@@ -370,7 +370,7 @@ namespace AxisVideoDewarper.Tests
 				Assert.Equal("pan 30 tilt 45", host.Manager.Position);
 				Assert.Contains("Dewarp.StopAMV()", host.Calls("Dewarp."));
 				host.Mark();
-				Ui(() => EnvironmentManager.Instance.SendMessage(new Message("SmartClient.SelectedCameraChangedIndication", new FQID { ObjectId = Yard })));
+				AnnounceCamera(Yard);
 				AxisJoystick.Move(3, 3, 0);
 				host.Send("SmartClient.PlaybackIndication", new PlaybackCommandData { Command = "PlayForward" });
 				Thread.Sleep(300);

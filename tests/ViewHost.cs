@@ -178,7 +178,18 @@ namespace AxisVideoDewarper.Tests
 		{
 			Send("SmartClient.PlaybackIndication", new PlaybackCommandData { Command = command });
 			if (time != default(DateTime))
-				Send("SmartClient.PlaybackCurrentTimeIndication", time);
+				SetTime(time);
+		}
+
+		public void SetTime(DateTime time)
+		{
+			Send("SmartClient.PlaybackCurrentTimeIndication", time);
+		}
+
+		// Another view item announces its camera.
+		public static void AnnounceCamera(Guid camera)
+		{
+			Ui(() => EnvironmentManager.Instance.SendMessage(new Message("SmartClient.SelectedCameraChangedIndication", new FQID { ObjectId = camera })));
 		}
 
 		// The host closes the view item, then its window.
