@@ -856,22 +856,35 @@ namespace AxisVideoDewarper.Client
 					{
 						if (_bitmapVideoSource != null)
 						{
-							if (_currentShownTime != DateTime.MinValue)
+							try
 							{
-								BitmapData data = _bitmapVideoSource.GetAtOrBefore(_currentShownTime.ToUniversalTime()) as BitmapData;
-								if (data != null && !data.IsPreviousAvailable)
+								if (_currentShownTime != DateTime.MinValue)
 								{
-									data.PreviousDateTime = data.DateTime.AddMilliseconds(0);
-									data.DateTime = data.DateTime.AddMilliseconds(0);
-									data.NextDateTime = data.NextDateTime.AddMilliseconds(0);
-								}
-								if (data != null)
-								{
-									_redisplay = true;
-									ShowBitmap(data);
+									BitmapData data = _bitmapVideoSource.GetAtOrBefore(_currentShownTime.ToUniversalTime()) as BitmapData;
+									if (data != null && !data.IsPreviousAvailable)
+									{
+										data.PreviousDateTime = data.DateTime.AddMilliseconds(0);
+										data.DateTime = data.DateTime.AddMilliseconds(0);
+										data.NextDateTime = data.NextDateTime.AddMilliseconds(0);
+									}
+									if (data != null)
+									{
+										_redisplay = true;
+										ShowBitmap(data);
 
-									data.Dispose();
+										data.Dispose();
+									}
 								}
+							}
+							catch (Exception ex)
+							{
+								if (ex is CommunicationMIPException)
+									ShowError("Connection lost to server ...");
+								else
+									ShowError(ex.Message);
+								inError = true;
+								_bitmapVideoSourceNext = _bitmapVideoSource;
+								_bitmapVideoSource = null;
 							}
 						}
 					}
@@ -930,10 +943,17 @@ namespace AxisVideoDewarper.Client
 				EnvironmentManager.Instance.SendMessage(new Message("SmartClient.PlaybackDeviceInformation", _currentTimeInformation), null, _viewItemManager.FQID);
 			}
 
-			// _requestInProgress is set here and cleared at the end of ShowBitmap2, so the fetch
-			// loop does not start another request while this frame is being rendered.
+			// _requestInProgress is set here and cleared once ShowBitmap2 returns or throws, so the
+			// fetch loop does not start another request while this frame is being rendered.
 			_requestInProgress = true;
-			ShowBitmap2(bitmapData);
+			try
+			{
+				ShowBitmap2(bitmapData);
+			}
+			finally
+			{
+				_requestInProgress = false;
+			}
 		}
 
 		private void UpdateRendering(int theInputWidth, int theInputHeight, int theOutputWidth, int theOutputHeight)

@@ -21,6 +21,25 @@ namespace AxisVideoDewarper.Tests
 {
 	public class JobTests
 	{
+		// A renderer whose next frame call fails once.
+		sealed class FailingRender : TraceListener
+		{
+			public bool Failed;
+
+			public override void Write(string message)
+			{
+			}
+
+			public override void WriteLine(string message)
+			{
+				if (!Failed && message.StartsWith("Dewarp.RenderVideoSample("))
+				{
+					Failed = true;
+					throw new InvalidOperationException("The renderer failed");
+				}
+			}
+		}
+
 		static void Raise(Control control, string handler, EventArgs e)
 		{
 			control.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null).Invoke(control, new object[] { e });
@@ -321,7 +340,7 @@ namespace AxisVideoDewarper.Tests
 		}
 
 		[Fact]
-		public void A_lost_connection_is_written_on_the_picture_in_live_and_in_playback()
+		public void A_lost_connection_is_written_on_the_picture_in_live_and_in_playback_and_no_error_stops_playback()
 		{
 			using (var host = new ViewHost(Entrance))
 			{
@@ -345,6 +364,36 @@ namespace AxisVideoDewarper.Tests
 				}
 				host.SetTime(At("10:00:20"));
 				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:20").Ticks + ",");
+				// A failed render does not stop playback.
+				var failing = new FailingRender();
+				System.Diagnostics.Trace.Listeners.Add(failing);
+				try
+				{
+					host.SetTime(At("10:00:40"));
+					Wait(() => failing.Failed, "the failed render");
+				}
+				finally
+				{
+					System.Diagnostics.Trace.Listeners.Remove(failing);
+				}
+				host.SetTime(At("10:00:50"));
+				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:50").Ticks + ",");
+				// Nor does a stop while the connection is cut.
+				host.Playback("PlayForward", At("10:00:45"));
+				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:45").Ticks + ",");
+				Ui(() => host.Find<PictureBox>("pictureBox").Image = null);
+				try
+				{
+					EnvironmentManager.Instance.ServerConnected = false;
+					host.Playback("PlayStop");
+					Wait(errorShown, "the error on stopping");
+				}
+				finally
+				{
+					EnvironmentManager.Instance.ServerConnected = true;
+				}
+				host.SetTime(At("10:00:55"));
+				host.WaitFor("Dewarp.RenderVideoSample(", ", " + At("10:00:55").Ticks + ",");
 			}
 		}
 
