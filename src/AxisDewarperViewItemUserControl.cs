@@ -1108,7 +1108,6 @@ namespace AxisVideoDewarper.Client
 				}
 			}
 			_currentShownTime = bitmapData.DateTime;
-			_requestInProgress = false;
 		}
 
 		private int make_even(int number)
