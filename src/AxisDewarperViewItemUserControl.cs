@@ -37,11 +37,11 @@ namespace AxisVideoDewarper.Client
 		private bool _redisplay;
 		private bool _stopPlayback;
 		private bool _stopLive;
-		private object _objRef1;
-		private object _objRef2;
-		private object _objRef3;
-		private object _objRef4;
-		private object _objRef5;
+		private object _playbackTimeReceiver;
+		private object _playbackCommandReceiver;
+		private object _modeChangedReceiver;
+		private object _themeChangedReceiver;
+		private object _selectedCameraChangedReceiver;
 		private bool guiInitialized;
 
 		Dewarp _dewarp;
@@ -95,22 +95,22 @@ namespace AxisVideoDewarper.Client
 		private void SetUpApplicationEventListeners()
 		{
 			_viewItemManager.PropertyChangedEvent += ViewItemManagerPropertyChangedEvent;
-			_objRef1 = EnvironmentManager.Instance.RegisterReceiver(
+			_playbackTimeReceiver = EnvironmentManager.Instance.RegisterReceiver(
 				PlaybackTimeChangedHandler,
 				new PlaybackControllerFilter("SmartClient.PlaybackCurrentTimeIndication", WindowInformation));
-			_objRef2 = EnvironmentManager.Instance.RegisterReceiver(
+			_playbackCommandReceiver = EnvironmentManager.Instance.RegisterReceiver(
 				PlaybackCommandHandler,
 				new PlaybackControllerFilter("SmartClient.PlaybackIndication", WindowInformation));
 
-			_objRef3 = EnvironmentManager.Instance.RegisterReceiver(
+			_modeChangedReceiver = EnvironmentManager.Instance.RegisterReceiver(
 				ApplicationModeChangedMessage,
 				new WindowFilter(MessageId.System.ModeChangedIndication, WindowInformation));
 
-			_objRef4 = EnvironmentManager.Instance.RegisterReceiver(
+			_themeChangedReceiver = EnvironmentManager.Instance.RegisterReceiver(
 				ThemeChangedIndicationHandler,
 				new MessageIdFilter(MessageId.SmartClient.ThemeChangedIndication));
 
-			_objRef5 = EnvironmentManager.Instance.RegisterReceiver(
+			_selectedCameraChangedReceiver = EnvironmentManager.Instance.RegisterReceiver(
 				SelectedCameraChangedIndication,
 				new MessageIdFilter("SmartClient.SelectedCameraChangedIndication"));
 		}
@@ -118,16 +118,16 @@ namespace AxisVideoDewarper.Client
 		private void RemoveApplicationEventListeners()
 		{
 			_viewItemManager.PropertyChangedEvent -= ViewItemManagerPropertyChangedEvent;
-			EnvironmentManager.Instance.UnRegisterReceiver(_objRef1);
-			_objRef1 = null;
-			EnvironmentManager.Instance.UnRegisterReceiver(_objRef2);
-			_objRef2 = null;
-			EnvironmentManager.Instance.UnRegisterReceiver(_objRef3);
-			_objRef3 = null;
-			EnvironmentManager.Instance.UnRegisterReceiver(_objRef4);
-			_objRef4 = null;
-			EnvironmentManager.Instance.UnRegisterReceiver(_objRef5);
-			_objRef5 = null;
+			EnvironmentManager.Instance.UnRegisterReceiver(_playbackTimeReceiver);
+			_playbackTimeReceiver = null;
+			EnvironmentManager.Instance.UnRegisterReceiver(_playbackCommandReceiver);
+			_playbackCommandReceiver = null;
+			EnvironmentManager.Instance.UnRegisterReceiver(_modeChangedReceiver);
+			_modeChangedReceiver = null;
+			EnvironmentManager.Instance.UnRegisterReceiver(_themeChangedReceiver);
+			_themeChangedReceiver = null;
+			EnvironmentManager.Instance.UnRegisterReceiver(_selectedCameraChangedReceiver);
+			_selectedCameraChangedReceiver = null;
 
 		}
 
