@@ -67,7 +67,7 @@ namespace AxisVideoDewarper.Client
 		private IntPtr myWindow;
 		private bool isAMVRestartRequired = false;
 		private ConfigApiClient client;
-		SelectMountTypeForm aform = new SelectMountTypeForm();
+		SelectMountTypeForm selectMountTypeForm = new SelectMountTypeForm();
         
 
 		private ContextMenuStrip _myMenu = new ContextMenuStrip();
@@ -167,7 +167,7 @@ namespace AxisVideoDewarper.Client
 
 			if (_viewItemManager.SelectedCamera == null)
 			{
-				ShowSelectCameratDialog();
+				ShowSelectCameraDialog();
 			}
 			else
 			{
@@ -208,7 +208,7 @@ namespace AxisVideoDewarper.Client
 				{
 					if (data.MessageType == VideoDewarpDefinition.MessageType.Config)
 					{
-						ShowSelectCameratDialog();
+						ShowSelectCameraDialog();
 					}
 					else if (data.MessageType == VideoDewarpDefinition.MessageType.ConfigureDewarper)
 					{
@@ -232,7 +232,7 @@ namespace AxisVideoDewarper.Client
 			return null;
 		}
 
-		private void ShowSelectCameratDialog()
+		private void ShowSelectCameraDialog()
 		{
 			ItemPickerForm itemPickerForm = new ItemPickerForm();
 			itemPickerForm.KindFilter = Kind.Camera;
@@ -251,17 +251,17 @@ namespace AxisVideoDewarper.Client
 
 		private void ShowSelectMountDialog(bool newCamera)
 		{
-			aform.StartPosition = FormStartPosition.Manual;
+			selectMountTypeForm.StartPosition = FormStartPosition.Manual;
 			Point p = panelMain.PointToScreen(Point.Empty);
-			aform.Location = new Point(p.X + Width / 2 - aform.Width / 2, p.Y + Height / 2 - aform.Height / 2);
+			selectMountTypeForm.Location = new Point(p.X + Width / 2 - selectMountTypeForm.Width / 2, p.Y + Height / 2 - selectMountTypeForm.Height / 2);
 			if (newCamera)
-				aform.SetValue("Ceiling");
+				selectMountTypeForm.SetValue("Ceiling");
 			else
-				aform.SetValue(_viewItemManager.CameraMount);
-			aform.ShowDialog();
-			if (aform.DialogResult == DialogResult.OK)
+				selectMountTypeForm.SetValue(_viewItemManager.CameraMount);
+			selectMountTypeForm.ShowDialog();
+			if (selectMountTypeForm.DialogResult == DialogResult.OK)
 			{
-				_viewItemManager.CameraMount = aform.MountType;
+				_viewItemManager.CameraMount = selectMountTypeForm.MountType;
 			}
 		}
 
@@ -1247,9 +1247,9 @@ namespace AxisVideoDewarper.Client
 
 			int vih2Size = Marshal.SizeOf(vih);
 
-			// Despite its name, this holds the full RGB32 frame size in bytes, width × height × 4.
+			// The full RGB32 frame size in bytes, width × height × 4.
 			// For 1920×1080 that is 8,294,400.
-			var theInputStride0 = theInputWidth * theInputHeight * 4;
+			var theSampleSize = theInputWidth * theInputHeight * 4;
 
 			using (MemoryStream ms = new MemoryStream())
 			{
@@ -1268,7 +1268,7 @@ namespace AxisVideoDewarper.Client
 				bw.Write(subtype.ToByteArray());
 				bw.Write((Int32)1);
 				bw.Write((Int32)0);
-				bw.Write((UInt32)theInputStride0);
+				bw.Write((UInt32)theSampleSize);
 				Guid formattype = FormatType.VideoInfo2;
 				bw.Write(formattype.ToByteArray());
 
@@ -1340,7 +1340,7 @@ namespace AxisVideoDewarper.Client
 								{
 									int theInputWidth = liveSourceBitmapContent.GetPlaneWidth(0);
 									int theInputHeight = liveSourceBitmapContent.GetPlaneHeight(0);
-									var theInputStridePerPixel0 = liveSourceBitmapContent.GetPlaneStride(0);
+									int theInputStride0 = liveSourceBitmapContent.GetPlaneStride(0);
 
 									int theOutputWidth = make_even(_newWidth);
 									int theOutputHeight = make_even(_newHeight);
@@ -1355,7 +1355,7 @@ namespace AxisVideoDewarper.Client
 									// starts near zero ticks. UpdateRendering clears
 									// myFirstReceiveTimeUTCNow when it reinitialises, so offsets
 									// start again from zero after a resize or a resolution change.
-									_dewarp.RenderVideoSampleLive(liveSourceBitmapContent.GetPlanePointer(0), theInputStridePerPixel0 * theInputHeight, (liveSourceBitmapContent.BeginTime - myFirstReceiveTimeUTCNow).Ticks, (liveSourceBitmapContent.BeginTime - myFirstReceiveTimeUTCNow).Ticks + myAvgTimePerFrame);
+									_dewarp.RenderVideoSampleLive(liveSourceBitmapContent.GetPlanePointer(0), theInputStride0 * theInputHeight, (liveSourceBitmapContent.BeginTime - myFirstReceiveTimeUTCNow).Ticks, (liveSourceBitmapContent.BeginTime - myFirstReceiveTimeUTCNow).Ticks + myAvgTimePerFrame);
 								}
 							}
 
