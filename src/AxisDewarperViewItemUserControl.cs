@@ -173,7 +173,7 @@ namespace AxisVideoDewarper.Client
 			{
 				// One frame period in 100 ns ticks, using the configured fps. UpdateRendering
 				// recomputes it once the renderer is built.
-				myAvgTimePerFrame = (long)(10000000.0F / GetFps());
+				myAvgTimePerFrame = (long)(TimeSpan.TicksPerSecond / GetFps());
 				_dewarp.CreateAMV();
 				isAMVCreated = true;
 			}
@@ -687,7 +687,7 @@ namespace AxisVideoDewarper.Client
 							if (_stopPlayback)
 							{
 								if (_bitmapVideoSource != null)
-									_bitmapVideoSource.Close(); ;
+									_bitmapVideoSource.Close();
 								_bitmapVideoSource = null;
 								_nextCommand = MyPlayCommand.None;
 								_nextToFetchTime = DateTime.MinValue;
@@ -863,9 +863,7 @@ namespace AxisVideoDewarper.Client
 									BitmapData data = _bitmapVideoSource.GetAtOrBefore(_currentShownTime.ToUniversalTime()) as BitmapData;
 									if (data != null && !data.IsPreviousAvailable)
 									{
-										data.PreviousDateTime = data.DateTime.AddMilliseconds(0);
-										data.DateTime = data.DateTime.AddMilliseconds(0);
-										data.NextDateTime = data.NextDateTime.AddMilliseconds(0);
+										data.PreviousDateTime = data.DateTime;
 									}
 									if (data != null)
 									{
@@ -1002,7 +1000,7 @@ namespace AxisVideoDewarper.Client
 				{
 					// One frame period in 100 ns ticks: 10,000,000 / fps. At 30 fps this gives
 					// 333,333.
-					myAvgTimePerFrame = (long)(10000000.0F / fps);
+					myAvgTimePerFrame = (long)(TimeSpan.TicksPerSecond / fps);
 					// The renderer output is set to 50 fps only when the camera rate divides 50
 					// and not 60. For example, 25 and 50 select it; 10, which divides both, does
 					// not.
@@ -1216,13 +1214,10 @@ namespace AxisVideoDewarper.Client
 
 			if (client == null)
 			{
-				if (client == null)
-				{
-					client = new ConfigApiClient();
-					client.ServerAddress = _viewItemManager.FQID.ServerId.ServerHostname;
-					client.Serverport = _viewItemManager.FQID.ServerId.Serverport;
-					client.Initialize();
-				}
+				client = new ConfigApiClient();
+				client.ServerAddress = _viewItemManager.FQID.ServerId.ServerHostname;
+				client.Serverport = _viewItemManager.FQID.ServerId.Serverport;
+				client.Initialize();
 			}
 
 			// A frame rate found in the settings replaces the default of 30. A value of zero would
@@ -1311,7 +1306,7 @@ namespace AxisVideoDewarper.Client
 			vih.PictAspectRatioX = theInputWidth;
 			vih.PictAspectRatioY = theInputHeight;
 			double fpsValue = GetFps();
-			vih.AvgTimePerFrame = (long)(10000000.0F / fpsValue);
+			vih.AvgTimePerFrame = (long)(TimeSpan.TicksPerSecond / fpsValue);
 			return vih;
 		}
 
