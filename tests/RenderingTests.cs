@@ -1,4 +1,4 @@
-// The rules that the jobs rest on.
+// How the camera's settings and frames reach the renderer: input size, output rate, new segments, zero size.
 using System;
 using System.Linq;
 using System.Threading;
@@ -8,7 +8,7 @@ using static AxisVideoDewarper.Tests.ViewHost;
 
 namespace AxisVideoDewarper.Tests
 {
-	public class RuleTests
+	public class RenderingTests
 	{
 		[Theory]
 		[InlineData("00000000-0000-0000-0000-00000000000a", "Dewarp.InitDewarp(1280, 960, ", true)]

@@ -1,4 +1,4 @@
-// One test a job of the view item, run through the plug-in as the Smart Client joins it.
+// What a user does with the view item, each run through the plug-in as the Smart Client joins it.
 using System;
 using System.Diagnostics;
 using System.Drawing;
@@ -19,7 +19,7 @@ using Message = VideoOS.Platform.Messaging.Message;
 
 namespace AxisVideoDewarper.Tests
 {
-	public class JobTests
+	public class ViewItemTests
 	{
 		// A renderer whose next frame call fails once.
 		sealed class FailingRender : TraceListener
