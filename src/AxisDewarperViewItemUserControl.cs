@@ -719,15 +719,8 @@ namespace AxisVideoDewarper.Client
 					}
 					catch (Exception ex)
 					{
-						if (ex is CommunicationMIPException)
-							ShowError("Connection lost to server ...");
-						else
-							ShowError(ex.Message);
+						ShowSourceError(ex);
 						inError = true;
-						// After an error, the current source is moved back to the "next" slot.
-						// After the 3 s back-off, the loop re-initialises it on its next pass.
-						_bitmapVideoSourceNext = _bitmapVideoSource;
-						_bitmapVideoSource = null;
 						_nextCommand = MyPlayCommand.None;
 						_nextToFetchTime = DateTime.MinValue;
 					}
@@ -778,13 +771,8 @@ namespace AxisVideoDewarper.Client
 						}
 						catch (Exception ex)
 						{
-							if (ex is CommunicationMIPException)
-								ShowError("Connection lost to server ...");
-							else
-								ShowError(ex.Message);
+							ShowSourceError(ex);
 							inError = true;
-							_bitmapVideoSourceNext = _bitmapVideoSource;
-							_bitmapVideoSource = null;
 							continue;
 						}
 						_nextCommand = MyPlayCommand.None;
@@ -838,13 +826,8 @@ namespace AxisVideoDewarper.Client
 									}
 									catch (Exception ex)
 									{
-										if (ex is CommunicationMIPException)
-											ShowError("Connection lost to server ...");
-										else
-											ShowError(ex.Message);
+										ShowSourceError(ex);
 										inError = true;
-										_bitmapVideoSourceNext = _bitmapVideoSource;
-										_bitmapVideoSource = null;
 									}
 								}
 							}
@@ -876,13 +859,8 @@ namespace AxisVideoDewarper.Client
 							}
 							catch (Exception ex)
 							{
-								if (ex is CommunicationMIPException)
-									ShowError("Connection lost to server ...");
-								else
-									ShowError(ex.Message);
+								ShowSourceError(ex);
 								inError = true;
-								_bitmapVideoSourceNext = _bitmapVideoSource;
-								_bitmapVideoSource = null;
 							}
 						}
 					}
@@ -902,6 +880,18 @@ namespace AxisVideoDewarper.Client
 			}
 			_fetchThread = null;
 			_renderThread = null;
+		}
+
+		// After an error, the error is written on the picture and the current source is moved back to
+		// the "next" slot. After the 3 s back-off, the fetch loop re-initialises it on its next pass.
+		private void ShowSourceError(Exception ex)
+		{
+			if (ex is CommunicationMIPException)
+				ShowError("Connection lost to server ...");
+			else
+				ShowError(ex.Message);
+			_bitmapVideoSourceNext = _bitmapVideoSource;
+			_bitmapVideoSource = null;
 		}
 
 		private void ShowError(string errorText)
